@@ -1,0 +1,13 @@
+using System.Threading.Tasks;
+using SqlSugar;
+
+namespace CALNELIA.AppCore.Dataview.Extras
+{
+    /// <summary>
+    /// 保存数据过滤器
+    /// </summary>
+    public interface IDvSaveActionFilter<in TDv> where TDv : class, new()
+    {
+        Task SaveHandler(bool hasInsertOperation, TDv data, ISqlSugarClient dbClient);
+    }
+}
