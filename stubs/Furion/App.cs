@@ -1,0 +1,2 @@
+// Stand-in for the Furion framework.
+namespace Furion;

@@ -1,0 +1,2 @@
+// Stand-in for SqlSugar.
+namespace SqlSugar;

@@ -1,0 +1,39 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Newtonsoft.Json.Linq;
+
+namespace CALNELIA.AppCore.Tests;
+
+/// <summary>
+/// The example host on Kestrel (a real port on 127.0.0.1), against the local MariaDB that
+/// scripts/setup-db.sh starts. Furion's App is process-wide, so every test shares this one host.
+/// </summary>
+public sealed class HostFixture : WebApplicationFactory<Program>
+{
+    public HostFixture()
+    {
+        UseKestrel(0);
+        StartServer();
+    }
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseEnvironment("Development");
+
+    /// <summary>A client whose requests carry the bearer token of a freshly signed-in user.</summary>
+    public async Task<HttpClient> SignedInClientAsync(string account = "tester", params string[] roles)
+    {
+        var client = CreateClient();
+        var response = await client.PostAsJsonAsync("api/account/signin", new { id = 1001, account, roleNames = roles });
+        response.EnsureSuccessStatusCode();
+        client.DefaultRequestHeaders.Authorization =
+            new AuthenticationHeaderValue("Bearer", response.Headers.GetValues("access-token").First());
+        return client;
+    }
+
+    public static async Task<JToken> ReadJsonAsync(HttpResponseMessage response) =>
+        JToken.Parse(await response.Content.ReadAsStringAsync());
+}
+
+[CollectionDefinition("host")]
+public class HostCollection : ICollectionFixture<HostFixture> { }
