@@ -7,7 +7,6 @@
  */
 using Furion;
 using Furion.ConfigurableOptions;
-using CALNELIA.AppCore.Base;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using SqlSugar;

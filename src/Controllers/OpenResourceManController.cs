@@ -84,7 +84,7 @@ namespace CALNELIA.AppCore.Controllers
         }
 
 
-        [HttpGet("file/upload")]
+        [HttpPost("file/upload")]
         [RequestSizeLimit(100000000)]
         public async Task<ApiResult<dynamic>> FileUpload(IFormFile file,[FromForm] string isRandomFileName)
         {

@@ -530,7 +530,7 @@ public class DataviewService
                         }
                         else
                         {
-                            maxValue = Queryable(typeof(TDv)).OnlyMainView(false).AddOrderBy(col.Alias, OrderEnum.DESC).First()[col.Alias]?.ToString();
+                            maxValue = Queryable(typeof(TDv)).OnlyMainView(false).AddOrderBy(col.Alias, OrderEnum.DESC).First()?[col.Alias]?.ToString();
                         }
 
                         if (string.IsNullOrEmpty(maxValue))
@@ -741,7 +741,7 @@ public class DataviewService
             var saveData = new Dictionary<string, object>()
             {
                 {dvMapper.PrimaryKeyColumnName ?? "", recId},
-                {disableCol.FieldName ?? "", "1"},
+                {disableCol.FieldName ?? "", "0"},
             };
             
             if (null != modifierCol && null != operatorUserId)
@@ -773,7 +773,7 @@ public class DataviewService
             var saveData = new Dictionary<string, object>()
             {
                 {dvMapper.PrimaryKeyColumnName ?? "", recId},
-                {disableCol.FieldName ?? "", "0"},
+                {disableCol.FieldName ?? "", "1"},
             };
             
             if (null != modifierCol && null != operatorUserId)

@@ -151,7 +151,7 @@ public class RequestVerificationMiddleware
             }
 
             //签名参数
-            string signAttrName = AppOptions.RequestSignAttrName.ToLower();
+            string signAttrName = "sign";
             if (!paramList.ContainsKey(signAttrName))
             {
                 string? sign = context.Request.Headers[AppOptions.RequestSignAttrName];

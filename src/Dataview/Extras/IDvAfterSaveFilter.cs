@@ -6,8 +6,8 @@ namespace CALNELIA.AppCore.Dataview.Extras
     /// <summary>
     /// 保存数据过滤器
     /// </summary>
-    public interface IDvSaveActionFilter<in TDv> where TDv : class, new()
+    public interface IDvAfterSaveFilter<in TDv> where TDv : class, new()
     {
-        Task SaveHandler(bool hasInsertOperation, TDv data, ISqlSugarClient dbClient);
+        Task AfterSaveHandler(bool hasInsertOperation, TDv data, ISqlSugarClient dbClient);
     }
 }

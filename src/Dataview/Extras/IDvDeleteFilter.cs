@@ -5,13 +5,13 @@ using SqlSugar;
 namespace CALNELIA.AppCore.Dataview.Extras
 {
     /// <summary>
-    /// 查询结果数据二次处理方法
+    /// 删除过滤器
     /// </summary>
-    public interface IDvSelectActionFilter<TDv> where TDv : class, new()
+    public interface IDvDeleteFilter<TDv> where TDv : class, new()
     {
         /// <summary>
-        /// 执行
+        /// 删除处理
         /// </summary>
-        Task AfterHandler(List<TDv> result, ISqlSugarClient dbClient);
+        Task DeleteHandler(List<TDv> result,ISqlSugarClient dbClient);
     }
 }

@@ -5,13 +5,13 @@ using SqlSugar;
 namespace CALNELIA.AppCore.Dataview.Extras
 {
     /// <summary>
-    /// 删除过滤器
+    /// 查询结果数据二次处理方法
     /// </summary>
-    public interface IDvDeleteActionFilter<TDv> where TDv : class, new()
+    public interface IDvAfterSelectFilter<TDv> where TDv : class, new()
     {
         /// <summary>
-        /// 删除处理
+        /// 执行
         /// </summary>
-        Task DeleteHandler(List<TDv> result,ISqlSugarClient dbClient);
+        Task AfterSelectHandler(List<TDv> result, ISqlSugarClient dbClient);
     }
 }
