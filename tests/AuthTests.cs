@@ -19,7 +19,7 @@ public class AuthTests(HostFixture host)
         Assert.Equal("1001", (string)me["id"]);
 
         // The cookie alone: a client that keeps the sign-in cookies and sends no header.
-        var cookieClient = host.CreateClient(new() { HandleCookies = true });
+        var cookieClient = host.CreateClient();
         (await cookieClient.PostAsync("api/account/signin", Json(new { account = "carol" }))).EnsureSuccessStatusCode();
         Assert.Equal(HttpStatusCode.OK, (await cookieClient.GetAsync("api/account/me")).StatusCode);
 

@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json.Linq;
 
 namespace CALNELIA.AppCore.Tests;
@@ -18,7 +19,15 @@ public sealed class HostFixture : WebApplicationFactory<Program>
         StartServer();
     }
 
-    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseEnvironment("Development");
+    /// <summary>A settings file that tests may rewrite while the host runs (reloaded on change).</summary>
+    public string OverridesFile { get; } = Path.Combine(Path.GetTempPath(), $"calnelia-tests-{Guid.NewGuid():N}.json");
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        File.WriteAllText(OverridesFile, "{}");
+        builder.UseEnvironment("Development");
+        builder.ConfigureAppConfiguration(config => config.AddJsonFile(OverridesFile, optional: true, reloadOnChange: true));
+    }
 
     /// <summary>A client whose requests carry the bearer token of a freshly signed-in user.</summary>
     public async Task<HttpClient> SignedInClientAsync(string account = "tester", params string[] roles)

@@ -1,10 +1,40 @@
 using System.Net;
+using CALNELIA.AppCore.Dataview;
+using Furion;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace CALNELIA.AppCore.Tests;
 
 [Collection("host")]
 public class HostTests(HostFixture host)
 {
+    [Fact]
+    public async Task AddMKAppCoreRegistersTheServicesAndFileLogs()
+    {
+        Assert.NotNull(host.Services.GetService<DataviewService>());
+        Assert.Equal("Example", App.GetOptions<MkAppInfo>().Name);
+        await host.CreateClient().GetAsync("dv/Product/1");
+        Assert.True(Directory.GetFiles("logs/information", "*.log", SearchOption.AllDirectories).Length > 0);
+        Assert.True(Directory.GetFiles("logs/error", "*.log", SearchOption.AllDirectories).Length > 0);
+    }
+
+    [Fact]
+    public async Task ChangedSettingsReachTheOptionsListener()
+    {
+        var options = App.GetOptions<MkAppOptions>();
+        try
+        {
+            File.WriteAllText(host.OverridesFile, "{\"MkAppOptions\":{\"AppKey\":\"CHANGED_KEY\"}}");
+            for (var i = 0; i < 100 && options.AppKey != "CHANGED_KEY"; i++) await Task.Delay(100);
+            Assert.Equal("CHANGED_KEY", App.GetOptions<MkAppOptions>().AppKey);
+        }
+        finally
+        {
+            File.WriteAllText(host.OverridesFile, "{}");
+            for (var i = 0; i < 100 && options.AppKey == "CHANGED_KEY"; i++) await Task.Delay(100);
+        }
+    }
+
     [Fact]
     public async Task SubSiteServesIndexAndSpaFallback()
     {
@@ -16,8 +46,7 @@ public class HostTests(HostFixture host)
     [Fact]
     public async Task SignInAnswersTokensInHeaders()
     {
-        var client = host.CreateClient();
-        var response = await client.PostAsync("api/account/signin",
+        var response = await host.CreateClient().PostAsync("api/account/signin",
             new StringContent("{\"account\":\"a\"}", System.Text.Encoding.UTF8, "application/json"));
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.True(response.Headers.Contains("access-token"));
