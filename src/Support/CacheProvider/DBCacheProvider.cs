@@ -65,6 +65,18 @@ public class DBCacheProvider : IDistributedCache
 
     private static readonly string TableName = ((SugarTable)Attribute.GetCustomAttribute(typeof(DBCacheItemEntity), typeof(SugarTable))!).TableName;
 
+    /// <summary>
+    /// 当前 UTC 时间，精确到秒（与 TIMESTAMP 列的精度一致）
+    /// </summary>
+    private static DateTime Now
+    {
+        get
+        {
+            DateTime now = DateTime.UtcNow;
+            return now.AddTicks(-(now.Ticks % TimeSpan.TicksPerSecond));
+        }
+    }
+
     private readonly ISqlSugarClient DbClient;
 
     private readonly DBCacheOptions Options;
@@ -103,7 +115,7 @@ public class DBCacheProvider : IDistributedCache
     /// </summary>
     private void ClearCache()
     {
-        DateTime now = DateTime.UtcNow;
+        DateTime now = Now;
         DbClient.Ado.ExecuteCommand($"DELETE FROM `{TableName}` WHERE `expires_at_time`<@now OR `last_access_time`<@unreadBefore",
             new { now, unreadBefore = now - Options.AccessExpiredDeletionInterval });
 
@@ -118,7 +130,7 @@ public class DBCacheProvider : IDistributedCache
     {
         Refresh(key);
         string hex = DbClient.Ado.GetString($"SELECT HEX(`value`) FROM `{TableName}` WHERE `key`=@key AND `expires_at_time`>=@now",
-            new { key, now = DateTime.UtcNow });
+            new { key, now = Now });
         return hex == null ? null : Convert.FromHexString(hex);
     }
 
@@ -129,7 +141,7 @@ public class DBCacheProvider : IDistributedCache
 
     public void Set(string key, byte[] value, DistributedCacheEntryOptions options)
     {
-        DateTime now = DateTime.UtcNow;
+        DateTime now = Now;
         DateTime? absoluteExpiration = options.AbsoluteExpiration?.UtcDateTime ?? now + options.AbsoluteExpirationRelativeToNow;
         if (absoluteExpiration > MaxTime) absoluteExpiration = MaxTime;
         long? slidingExpirationInSeconds = (long?)options.SlidingExpiration?.TotalSeconds;
@@ -160,7 +172,7 @@ public class DBCacheProvider : IDistributedCache
         DbClient.Ado.ExecuteCommand($"UPDATE `{TableName}` SET `last_access_time`=@now, `expires_at_time`=IF(`sliding_expiration_In_seconds` IS NULL, `expires_at_time`, " +
             "LEAST(DATE_ADD(@now, INTERVAL `sliding_expiration_In_seconds` SECOND), IFNULL(`absolute_expiration`, @maxTime))) " +
             "WHERE `key`=@key AND `expires_at_time`>=@now",
-            new { key, now = DateTime.UtcNow, maxTime = MaxTime });
+            new { key, now = Now, maxTime = MaxTime });
     }
 
     public Task RefreshAsync(string key, CancellationToken token = default)
