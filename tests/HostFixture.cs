@@ -26,6 +26,12 @@ public sealed class HostFixture : WebApplicationFactory<Program>
     {
         File.WriteAllText(OverridesFile, "{}");
         builder.UseEnvironment("Development");
+        builder.UseSetting("MkAppOptions:UseDebug", "true"); // SQL statements go to logs/sql (read once, at registration)
+        // A second sub-site guarded by the endpoint filter PipelineTests defines.
+        builder.UseSetting("StaticSubSiteSettings:1:BasePath", "/guarded");
+        builder.UseSetting("StaticSubSiteSettings:1:ResourcePath", "site");
+        builder.UseSetting("StaticSubSiteSettings:1:SpaFileName", "index.html");
+        builder.UseSetting("StaticSubSiteSettings:1:AuthFilterName", nameof(SubSiteKeyFilter));
         builder.ConfigureAppConfiguration(config => config.AddJsonFile(OverridesFile, optional: true, reloadOnChange: true));
     }
 

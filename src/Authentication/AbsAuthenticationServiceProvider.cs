@@ -528,7 +528,7 @@ public abstract class AbsAuthenticationServiceProvider : AppAuthorizeHandler, IA
     {
         var user = GetAuthUser<DefaultAuthUser>();
         // Null when no user could be read.
-        return user?.Id.ToString();
+        return user?.Id?.ToString();
     }
 
     /// <summary>

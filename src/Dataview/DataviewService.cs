@@ -718,7 +718,9 @@ public class DataviewService
 
         var noTransactionInfoFilters = Furion.App.GetServices<IDvAfterSaveFilter<TDv>>();
 
-        Task.WaitAll(noTransactionInfoFilters.Select(filter => filter.AfterSaveHandler(hasInsertOperation, saveData.Adapt<TDv>(), SugarClient)).ToArray());
+        // 保存的数据以列名为键，转回视图的属性名后再转为视图
+        var savedData = saveData.ToDictionary(item => dvMapper.FromColumns.FirstOrDefault(col => col.FieldName == item.Key)?.Alias ?? item.Key, item => item.Value);
+        Task.WaitAll(noTransactionInfoFilters.Select(filter => filter.AfterSaveHandler(hasInsertOperation, savedData.Adapt<TDv>(), SugarClient)).ToArray());
 
         return long.Parse(primaryKeyValue!);
     }

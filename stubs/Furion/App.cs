@@ -44,7 +44,7 @@ public static class App
     private static IServiceProvider ServiceProvider =>
         HttpContext?.RequestServices ?? RootServices ?? Services?.BuildServiceProvider();
 
-    /// <summary>应用自身程序集（入口程序集及其引用的非框架程序集）的类型</summary>
+    /// <summary>应用自身程序集（入口程序集、其引用的非框架程序集及引用它的已加载程序集）的类型</summary>
     public static IEnumerable<Type> EffectiveTypes => effectiveTypes ??= LoadEffectiveTypes();
 
     /// <summary>读配置节，节不存在时为 null</summary>
@@ -78,7 +78,10 @@ public static class App
         var entry = Assembly.Load(new AssemblyName(HostEnvironment?.ApplicationName ?? Assembly.GetEntryAssembly()!.GetName().Name!));
         var assemblies = entry.GetReferencedAssemblies().Select(Assembly.Load)
             .Where(a => !a.IsDynamic && !a.Location.StartsWith(frameworkDir))
-            .Prepend(entry).Distinct();
+            .Prepend(entry)
+            // 已加载且引用应用程序集的程序集（如承载宿主的测试程序集）
+            .Concat(AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && a.GetReferencedAssemblies().Any(r => r.Name == entry.GetName().Name)))
+            .Distinct();
         return assemblies.SelectMany(a => a.GetTypes())
             .Where(t => !t.IsDefined(typeof(SuppressSnifferAttribute), false)).ToArray();
     }

@@ -179,7 +179,15 @@ public class QueryConditionGroup : JArray
             return null;
         }).Where(item => item != null);
 
-        var rows = strBlock.ToList();
+        // 丢弃的条件不留下多余的逻辑运算符：逻辑运算符只留在两个条件之间
+        var rows = new List<string>();
+        foreach (var row in strBlock)
+        {
+            if (!LogicPattern.IsMatch(row!)) rows.Add(row!);
+            else if (rows.Count > 0 && LogicPattern.IsMatch(rows[^1])) rows[^1] = row!;
+            else if (rows.Count > 0) rows.Add(row!);
+        }
+        if (rows.Count > 0 && LogicPattern.IsMatch(rows[^1])) rows.RemoveAt(rows.Count - 1);
         return rows.Count() > 0 ? "(" + string.Join(" ", rows).Trim() + ")" : null;
     }
 }
