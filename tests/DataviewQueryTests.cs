@@ -97,6 +97,7 @@ public class DataviewQueryTests
         Assert.Equal([run + "child", run + "other"], tree.Children.Select(n => n.Name));
         Assert.Equal(run + "leaf", tree.Children[0].Children.Single().Name);
         Assert.Empty(tree.Children[1].Children);
+        Assert.Equal("node", tree.Kind);
     }
 
     [Fact]

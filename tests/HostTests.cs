@@ -19,6 +19,18 @@ public class HostTests(HostFixture host)
     }
 
     [Fact]
+    public void CallbackReplacesTheDefaultBlockOnly()
+    {
+        var services = new ServiceCollection();
+        var called = false;
+        services.AddMKAppCore(new MkAppCoreOptions(), _ => called = true);
+        Assert.True(called);
+        Assert.DoesNotContain(services, s => s.ServiceType == typeof(SqlSugar.ISqlSugarClient) || s.ServiceType == typeof(DataviewService));
+        Assert.Contains(services, s => s.ServiceType == typeof(Support.StorageProvider.IStorageProvider));
+        Assert.Contains(services, s => s.ServiceType == typeof(Support.IdGenerator.IdGenerator));
+    }
+
+    [Fact]
     public async Task ChangedSettingsReachTheOptionsListener()
     {
         var options = App.GetOptions<MkAppOptions>();

@@ -50,14 +50,15 @@ public class DvItemStat
     [DVColumn("id", AggregateFunc = AggregateFuncEnum.COUNT)] public long Count { get; set; }
 }
 
-/// <summary>A tree: the sub-dataview is the dataview itself.</summary>
-[SugarTable("t_dv_node")]
-[Dataview("t_dv_node")]
+/// <summary>A tree: the sub-dataview is the dataview itself; new nodes get an insert default kind.</summary>
+[SugarTable("t_dv_tree")]
+[Dataview("t_dv_tree")]
 public class DvNode
 {
     [SugarColumn(ColumnName = "id", IsPrimaryKey = true)] [DVColumn] public long Id { get; set; }
     [SugarColumn(ColumnName = "parent_id", IsNullable = true)] [DVColumn("parent_id")] public long? ParentId { get; set; }
     [SugarColumn(ColumnName = "name", Length = 80)] [DVColumn("name")] public string Name { get; set; }
+    [SugarColumn(ColumnName = "kind", Length = 20)] [DVColumn("kind")] [InsertDefaultValue("node")] public string Kind { get; set; }
     [SugarColumn(IsIgnore = true)] [SubDataview(ForeignDvFieldName = "ParentId")] public List<DvNode> Children { get; set; }
 }
 
