@@ -44,6 +44,7 @@ public class UnifyResultTests(HostFixture host)
             environment.EnvironmentName = "Production";
             var prod = await HostFixture.ReadJsonAsync(await client.GetAsync("dv/Product/1"));
             Assert.Equal("Invalid Data 无效数据！", (string)prod["msg"]);
+            Assert.Equal("删除失败！", (string)(await HostFixture.ReadJsonAsync(await client.DeleteAsync("dv/Product/1")))["msg"]);
             // A conditions text that is neither JSON nor Base64.
             var format = await HostFixture.ReadJsonAsync(await client.PostAsync("dv/Product/list", Json("{\"pn\":1,\"c\":\"%%%\"}")));
             Assert.Equal("参数格式错误", (string)format["msg"]);
