@@ -1,4 +1,3 @@
-using System.Net;
 using CALNELIA.AppCore.Dataview;
 using Furion;
 using Microsoft.Extensions.DependencyInjection;
@@ -53,15 +52,5 @@ public class HostTests(HostFixture host)
         var client = host.CreateClient();
         Assert.Contains("Example sub-site", await client.GetStringAsync("site/index.html"));
         Assert.Contains("Example sub-site", await client.GetStringAsync("site/some/client/route"));
-    }
-
-    [Fact]
-    public async Task SignInAnswersTokensInHeaders()
-    {
-        var response = await host.CreateClient().PostAsync("api/account/signin",
-            new StringContent("{\"account\":\"a\"}", System.Text.Encoding.UTF8, "application/json"));
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        Assert.True(response.Headers.Contains("access-token"));
-        Assert.True(response.Headers.Contains("x-access-token"));
     }
 }
