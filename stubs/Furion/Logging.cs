@@ -42,8 +42,6 @@ public sealed class FileWriteError(FileLoggerProvider.FileError error)
     /// <summary>当前文件</summary>
     public string CurrentFileName => error.LogFileName;
 
-    public Exception Exception => error.ErrorException;
-
     /// <summary>改写到另一文件；只给文件名时与当前文件同目录</summary>
     public void UseRollbackFileName(string fileName) =>
         error.UseNewLogFileName(Path.GetDirectoryName(fileName) is { Length: > 0 } ? fileName : Path.Combine(Path.GetDirectoryName(error.LogFileName) ?? "", fileName));

@@ -17,10 +17,9 @@ public class SugarParameter(string name, object value)
 /// <summary>
 /// SQL 执行失败
 /// </summary>
-public class SqlSugarException(string message, Exception inner, string sql, SugarParameter[] parameters) : Exception(message, inner)
+public class SqlSugarException(string message, Exception inner, string sql) : Exception(message, inner)
 {
     public string Sql { get; } = sql;
-    public SugarParameter[] Parametres { get; } = parameters;
     public override string ToString() => base.ToString() + Environment.NewLine + "SQL: " + Sql;
 }
 
@@ -157,7 +156,7 @@ public class AdoProvider
         }
         catch (Exception e)
         {
-            var ex = new SqlSugarException(e.Message, e, sql, parameters);
+            var ex = new SqlSugarException(e.Message, e, sql);
             Db.Aop.OnError?.Invoke(ex);
             throw ex;
         }
