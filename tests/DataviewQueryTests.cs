@@ -41,6 +41,7 @@ public class DataviewQueryTests
         Save("a", 1, "g1");
         Save("b", 2, "g1");
         Save("c", 3, "g2");
+        Save("h", 1, "hidden"); // left out by the select filter
         // code like run% and (qty = 1 or grp = g2), qty descending
         var query = dv.Queryable<DvItem>().AddWhere("Code", "like", run + "%")
             .AddWhereGroup(g => g.AddWhere("qty", "1").AddOrWhere("Grp", "=", run + "g2")).AddOrderBy("Qty", OrderEnum.DESC);
@@ -62,14 +63,17 @@ public class DataviewQueryTests
         var a = Save("a", 1, "x");
         Save("b", 2, "x");
         Save("c", 5, "y");
+        Save("d", 2, "x");
         db.Insertable(new DvTag { Id = SnowFlakeSingle.Instance.NextId(), ItemId = a, Label = run + "red" }).ExecuteCommand();
 
         Assert.Equal(run + "a", dv.Queryable<DvItemTag>().AddWhere("Label", run + "red").List<DvItemTag>().Single().Code);
         var doubled = dv.Queryable<DvItem>().AddWhere("Code", "like", run + "%").AddWhere("DoubleQty", ">", "4").List<DvItem>().Single();
         Assert.Equal((run + "c", 10), (doubled.Code, doubled.DoubleQty));
 
-        var stats = dv.Queryable<DvItemStat>().AddWhere("Grp", "like", run + "%").AddOrderBy("Grp").List<DvItemStat>();
-        Assert.Equal([(run + "x", 3m, 2L), (run + "y", 5m, 1L)], stats.Select(s => (s.Grp, s.Total, s.Count)));
+        var total = 0;
+        var stats = dv.Queryable<DvItemStat>().AddWhere("Grp", "like", run + "%").AddOrderBy("Grp").PageList<DvItemStat>(ref total);
+        Assert.Equal([(run + "x", 5m, 3L), (run + "y", 5m, 1L)], stats.Select(s => (s.Grp, s.Total, s.Count)));
+        Assert.Equal(2, total); // the groups, not the first group's rows
     }
 
     [Fact]

@@ -3,6 +3,9 @@ using System.Net.Http.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using CALNELIA.AppCore.Database;
+using CALNELIA.AppCore.Support.EmailProvider;
 using Newtonsoft.Json.Linq;
 
 namespace CALNELIA.AppCore.Tests;
@@ -33,6 +36,12 @@ public sealed class HostFixture : WebApplicationFactory<Program>
         builder.UseSetting("StaticSubSiteSettings:1:SpaFileName", "index.html");
         builder.UseSetting("StaticSubSiteSettings:1:AuthFilterName", nameof(SubSiteKeyFilter));
         builder.ConfigureAppConfiguration(config => config.AddJsonFile(OverridesFile, optional: true, reloadOnChange: true));
+        // A caller's services, as SupportTests defines them.
+        builder.ConfigureServices(services =>
+        {
+            services.AddMkDbOptions<SiteDbOptions>();
+            services.AddEmailProvider<CallerEmailProvider>();
+        });
     }
 
     /// <summary>A client whose requests carry the bearer token of a freshly signed-in user.</summary>

@@ -95,34 +95,36 @@ public class SupportTests(HostFixture host)
     }
 
     [Fact]
-    public void DbOptionsReadValuesByKeyFromTheTable()
+    public void DbOptionsReadValuesByKeyFromTheTableThenFromTheCache()
     {
         db.CodeFirst.InitTables<DbOptionRow>();
         var key = "site-" + Guid.NewGuid().ToString("N");
         db.Insertable(new DbOptionRow { Key = key, Value = "first" }).ExecuteCommand();
-        var services = new ServiceCollection();
-        services.AddMkDbOptions<SiteDbOptions>();
-        var options = services.BuildServiceProvider().GetRequiredService<Func<SiteDbOptions>>()();
+        var options = host.Services.GetRequiredService<Func<SiteDbOptions>>()();
         Assert.Equal("first", options[key]);
         Assert.Null(options[key + "-unknown"]);
 
-        // With a cache that the host has, a value is read from the table once and then from the cache.
-        var cachedServices = new ServiceCollection();
-        cachedServices.AddMkDbOptions<SiteDbOptions>(new DbOptionsConfig { DistributedCacheClassType = typeof(IDistributedCache) });
-        var cached = cachedServices.BuildServiceProvider().GetRequiredService<Func<SiteDbOptions>>()();
-        Assert.Equal("first", cached[key]);
+        // Within the default expiry (3 s) the value comes from the cache, not the changed table.
         db.Ado.ExecuteCommand("UPDATE `t_db_option` SET `opt_value` = @value WHERE `opt_key` = @key", new { value = "second", key });
-        Assert.Equal(("first", "second"), (cached[key], options[key]));
+        Assert.Equal("first", options[key]);
     }
 
     [Fact]
-    public void AddEmailProviderRegistersTheCallersProviderAndDefaultOptions()
+    public async Task EmailOptionsKeepTheirDefaultsAfterASettingsChange()
     {
-        var services = new ServiceCollection();
-        services.AddEmailProvider<CallerEmailProvider>();
-        var provider = services.BuildServiceProvider();
-        Assert.IsType<CallerEmailProvider>(provider.GetRequiredService<IEmailProvider>());
-        var options = provider.GetRequiredService<IOptions<EmailOptions>>().Value;
+        Assert.IsType<CallerEmailProvider>(host.Services.GetRequiredService<IEmailProvider>());
+        var options = host.Services.GetRequiredService<IOptions<EmailOptions>>().Value;
         Assert.Equal(("smtp.exmail.qq.com", 465, "sender@mail.example"), (options.Host, options.Port, options.DefaultSenderAddress));
+        try
+        {
+            File.WriteAllText(host.OverridesFile, "{\"MkAppOptions\":{\"EmailOptions\":{\"Host\":\"smtp.changed.example\"}}}");
+            for (var i = 0; i < 100 && options.Host != "smtp.changed.example"; i++) await Task.Delay(100);
+            Assert.Equal(("smtp.changed.example", "示例发件人", "sender@mail.example"), (options.Host, options.DefaultSenderName, options.DefaultSenderAddress));
+        }
+        finally
+        {
+            File.WriteAllText(host.OverridesFile, "{}");
+            for (var i = 0; i < 100 && options.Host == "smtp.changed.example"; i++) await Task.Delay(100);
+        }
     }
 }

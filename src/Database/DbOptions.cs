@@ -1,6 +1,7 @@
 using Furion;
 using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using CALNELIA.AppCore.Support;
 using SqlSugar;
 using System.Reflection;
@@ -168,6 +169,7 @@ public static class DbOptionsExtensions
 
     public static void AddMkDbOptions<TF>(this IServiceCollection services, DbOptionsConfig config)
     {
+        services.TryAddSingleton<MemoryDistributedCache>();
         services.AddSingleton<Func<TF>>(() => MkTools.CreateInstance<TF>(config));
     }
 }

@@ -17,7 +17,7 @@ public sealed class OptionsSettingsAttribute(string path) : Attribute
 }
 
 /// <summary>
-/// 选项监听：首次绑定后 PostConfigure 一次，配置每次变更后 OnListener（参数为新绑定的值）
+/// 选项监听：每次绑定后 PostConfigure，配置变更后再 OnListener（参数为新绑定的值）
 /// </summary>
 public interface IConfigurableOptionsListener<TOptions>
 {
@@ -45,6 +45,7 @@ public static class ConfigurableOptionsServiceCollectionExtensions
                 {
                     var changed = new TOptions();
                     section.Bind(changed);
+                    listener.PostConfigure(changed, section);
                     listener.OnListener(changed, section);
                 });
             }

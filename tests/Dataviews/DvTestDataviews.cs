@@ -72,7 +72,7 @@ public class DvItemLockedController : DataviewApiController<DvItem>
     public override bool AllowExport { get; set; } = false;
 }
 
-/// <summary>The six DvItem filters: each notes its call; the save filter fills a missing group on insert.</summary>
+/// <summary>The six DvItem filters: each notes its call; the save filter fills a missing group on insert, the select filter leaves out groups ending in hidden.</summary>
 public class DvItemFilters : ISingleton, IDvSelectFilter<DvItem>, IDvAfterSelectFilter<DvItem>, IDvSaveFilter<DvItem>,
     IDvAfterSaveFilter<DvItem>, IDvDeleteFilter<DvItem>, IDvAfterDeleteFilter<DvItem>
 {
@@ -84,7 +84,11 @@ public class DvItemFilters : ISingleton, IDvSelectFilter<DvItem>, IDvAfterSelect
         return Task.CompletedTask;
     }
 
-    public Task BeforeSelectHandler(DVQueryable dvq, ISqlSugarClient dbClient) => Note("select");
+    public Task BeforeSelectHandler(DVQueryable dvq, ISqlSugarClient dbClient)
+    {
+        dvq.AddWhere("Grp", "not like", "%hidden");
+        return Note("select");
+    }
 
     public Task AfterSelectHandler(List<DvItem> result, ISqlSugarClient dbClient) => Note("afterSelect " + string.Join(",", result.Select(i => i.Code)));
 

@@ -138,11 +138,13 @@ public class DataviewMapper
     /// <param name="select">查询列</param>
     /// <param name="where">条件</param>
     /// <param name="orderBy">排序</param>
+    /// <remarks>分组时的计数（COUNT(1)）统计分组数</remarks>
     public string BuildBaseSelectSql(string select, string where, string orderBy)
     {
         var sql = $"SELECT {select} FROM `{TableName}` AS `{TableAlias}`{JoinSql}";
         if (!string.IsNullOrEmpty(where)) sql += " WHERE " + where;
         if (!string.IsNullOrEmpty(GroupBySql)) sql += " GROUP BY " + GroupBySql;
+        if (!string.IsNullOrEmpty(GroupBySql) && select.StartsWith("COUNT(1)")) return $"SELECT {select} FROM ({sql}) AS `dv_groups`";
         if (!string.IsNullOrEmpty(orderBy)) sql += " ORDER BY " + orderBy;
         return sql;
     }

@@ -190,6 +190,12 @@ namespace CALNELIA.AppCore.Dataview.Tools
             List<string> whereStrings = new List<string>();//用来存储生成的WHERE语句
             string joinQuerySqlStr = "";//联表查询语句存储字符串
 
+            //用户不是从子表询问时，才回调查询器
+            if (QueryableContext.Parent?.Dvq.DVMapper != DVMapper)
+            {
+                Task.WaitAll(App.GetServices<IDvSelectFilter<T>>().Select(filter => filter.BeforeSelectHandler(this, DbClient)).ToArray());
+            }
+
 
             var innerWhere = DVMapper.ConditionToString(WhereGroup);
             if (!string.IsNullOrEmpty(innerWhere))
@@ -224,11 +230,6 @@ namespace CALNELIA.AppCore.Dataview.Tools
 
 
 
-            //用户不是从子表询问时，才回调查询器
-            if (QueryableContext.Parent?.Dvq.DVMapper != DVMapper)
-            {
-                Task.WaitAll(App.GetServices<IDvSelectFilter<T>>().Select(filter => filter.BeforeSelectHandler(this, DbClient)).ToArray());
-            }
 
 
 
