@@ -36,21 +36,20 @@ public static class ConfigurableOptionsServiceCollectionExtensions
         var section = App.Configuration.GetSection(typeof(TOptions).GetCustomAttribute<OptionsSettingsAttribute>()?.Path ?? typeof(TOptions).Name);
         services.AddSingleton<IOptions<TOptions>>(_ =>
         {
-            var options = new TOptions();
-            section.Bind(options);
+            var options = Bind();
             if (options is IConfigurableOptionsListener<TOptions> listener)
-            {
-                listener.PostConfigure(options, section);
-                ChangeToken.OnChange(section.GetReloadToken, () =>
-                {
-                    var changed = new TOptions();
-                    section.Bind(changed);
-                    listener.PostConfigure(changed, section);
-                    listener.OnListener(changed, section);
-                });
-            }
+                ChangeToken.OnChange(section.GetReloadToken, () => listener.OnListener(Bind(), section));
             return Options.Create(options);
         });
         return services;
+
+        // 新实例：绑定配置节，监听者再 PostConfigure
+        TOptions Bind()
+        {
+            var value = new TOptions();
+            section.Bind(value);
+            (value as IConfigurableOptionsListener<TOptions>)?.PostConfigure(value, section);
+            return value;
+        }
     }
 }

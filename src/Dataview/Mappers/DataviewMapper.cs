@@ -143,8 +143,11 @@ public class DataviewMapper
     {
         var sql = $"SELECT {select} FROM `{TableName}` AS `{TableAlias}`{JoinSql}";
         if (!string.IsNullOrEmpty(where)) sql += " WHERE " + where;
-        if (!string.IsNullOrEmpty(GroupBySql)) sql += " GROUP BY " + GroupBySql;
-        if (!string.IsNullOrEmpty(GroupBySql) && select.StartsWith("COUNT(1)")) return $"SELECT {select} FROM ({sql}) AS `dv_groups`";
+        if (!string.IsNullOrEmpty(GroupBySql))
+        {
+            sql += " GROUP BY " + GroupBySql;
+            if (select.StartsWith("COUNT(1)")) return $"SELECT {select} FROM ({sql}) AS `dv_groups`";
+        }
         if (!string.IsNullOrEmpty(orderBy)) sql += " ORDER BY " + orderBy;
         return sql;
     }
