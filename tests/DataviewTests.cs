@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
@@ -23,14 +22,6 @@ public class DataviewTests(HostFixture host)
 
     private async Task<long> SaveAsync(HttpClient client, string name, decimal price, params string[] specs) =>
         (long)(await PostAsync(client, "dv/Product/save", new { name = run + name, price, specs = specs.Select(spec => new { spec }) }))["data"];
-
-    private async Task<HttpClient> SignInAsync(object user)
-    {
-        var client = host.CreateClient();
-        var signIn = await client.PostAsJsonAsync("api/account/signin", user);
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", signIn.Headers.GetValues("access-token").First());
-        return client;
-    }
 
     private static async Task<JToken> GetAsync(HttpClient client, long id) =>
         (await HostFixture.ReadJsonAsync(await client.GetAsync($"dv/Product/{id}")))["data"];
@@ -86,7 +77,7 @@ public class DataviewTests(HostFixture host)
         Assert.True((int)saved["sort"] > (int)(await GetAsync(client, firstId))["sort"]);
 
         // Another user updates: S renamed, M no longer sent, L added.
-        var other = await SignInAsync(new { id = 2002, account = "other" });
+        var other = await host.SignedInClientAsync(new { id = 2002, account = "other" });
         var s = saved["specs"].First(spec => (string)spec["spec"] == "S");
         var updated = await PostAsync(other, "dv/Product/save",
             new { id = id.ToString(), price = 6.5, specs = new object[] { new { id = (string)s["id"], spec = "S2" }, new { spec = "L" } } });
@@ -100,7 +91,7 @@ public class DataviewTests(HostFixture host)
         Assert.Equal(["L", "S2"], after["specs"].Select(spec => (string)spec["spec"]).Order());
 
         // A user without an id saves with no creator.
-        var noCreator = await SaveAsync(await SignInAsync(new { account = "noid" }), "-noid", 1);
+        var noCreator = await SaveAsync(await host.SignedInClientAsync(new { account = "noid" }), "-noid", 1);
         Assert.Equal(JTokenType.Null, (await GetAsync(client, noCreator))["creator"].Type);
     }
 

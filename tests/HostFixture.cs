@@ -44,11 +44,34 @@ public sealed class HostFixture : WebApplicationFactory<Program>
         });
     }
 
+    /// <summary>
+    /// Puts json in the overrides file while check runs: waits until applied() holds, then writes "{}" back
+    /// and waits until it no longer does.
+    /// </summary>
+    public async Task WithSettingsAsync(string json, Func<bool> applied, Action check)
+    {
+        try
+        {
+            File.WriteAllText(OverridesFile, json);
+            for (var i = 0; i < 100 && !applied(); i++) await Task.Delay(100);
+            check();
+        }
+        finally
+        {
+            File.WriteAllText(OverridesFile, "{}");
+            for (var i = 0; i < 100 && applied(); i++) await Task.Delay(100);
+        }
+    }
+
     /// <summary>A client whose requests carry the bearer token of a freshly signed-in user.</summary>
-    public async Task<HttpClient> SignedInClientAsync(string account = "tester", params string[] roles)
+    public Task<HttpClient> SignedInClientAsync(string account = "tester", params string[] roles) =>
+        SignedInClientAsync(new { id = 1001, account, roleNames = roles });
+
+    /// <summary>A client whose requests carry the bearer token of the user signed in with these fields.</summary>
+    public async Task<HttpClient> SignedInClientAsync(object user)
     {
         var client = CreateClient();
-        var response = await client.PostAsJsonAsync("api/account/signin", new { id = 1001, account, roleNames = roles });
+        var response = await client.PostAsJsonAsync("api/account/signin", user);
         response.EnsureSuccessStatusCode();
         client.DefaultRequestHeaders.Authorization =
             new AuthenticationHeaderValue("Bearer", response.Headers.GetValues("access-token").First());

@@ -33,17 +33,8 @@ public class HostTests(HostFixture host)
     public async Task ChangedSettingsReachTheOptionsListener()
     {
         var options = App.GetOptions<MkAppOptions>();
-        try
-        {
-            File.WriteAllText(host.OverridesFile, "{\"MkAppOptions\":{\"AppKey\":\"CHANGED_KEY\"}}");
-            for (var i = 0; i < 100 && options.AppKey != "CHANGED_KEY"; i++) await Task.Delay(100);
-            Assert.Equal("CHANGED_KEY", App.GetOptions<MkAppOptions>().AppKey);
-        }
-        finally
-        {
-            File.WriteAllText(host.OverridesFile, "{}");
-            for (var i = 0; i < 100 && options.AppKey == "CHANGED_KEY"; i++) await Task.Delay(100);
-        }
+        await host.WithSettingsAsync("{\"MkAppOptions\":{\"AppKey\":\"CHANGED_KEY\"}}", () => options.AppKey == "CHANGED_KEY",
+            () => Assert.Equal("CHANGED_KEY", App.GetOptions<MkAppOptions>().AppKey));
     }
 
     [Fact]

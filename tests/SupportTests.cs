@@ -115,16 +115,7 @@ public class SupportTests(HostFixture host)
         Assert.IsType<CallerEmailProvider>(host.Services.GetRequiredService<IEmailProvider>());
         var options = host.Services.GetRequiredService<IOptions<EmailOptions>>().Value;
         Assert.Equal(("smtp.exmail.qq.com", 465, "sender@mail.example"), (options.Host, options.Port, options.DefaultSenderAddress));
-        try
-        {
-            File.WriteAllText(host.OverridesFile, "{\"MkAppOptions\":{\"EmailOptions\":{\"Host\":\"smtp.changed.example\"}}}");
-            for (var i = 0; i < 100 && options.Host != "smtp.changed.example"; i++) await Task.Delay(100);
-            Assert.Equal(("smtp.changed.example", "示例发件人", "sender@mail.example"), (options.Host, options.DefaultSenderName, options.DefaultSenderAddress));
-        }
-        finally
-        {
-            File.WriteAllText(host.OverridesFile, "{}");
-            for (var i = 0; i < 100 && options.Host == "smtp.changed.example"; i++) await Task.Delay(100);
-        }
+        await host.WithSettingsAsync("{\"MkAppOptions\":{\"EmailOptions\":{\"Host\":\"smtp.changed.example\"}}}", () => options.Host == "smtp.changed.example",
+            () => Assert.Equal(("smtp.changed.example", "示例发件人", "sender@mail.example"), (options.Host, options.DefaultSenderName, options.DefaultSenderAddress)));
     }
 }
