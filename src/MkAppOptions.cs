@@ -82,7 +82,7 @@ namespace CALNELIA.AppCore
             RequestClientIdAttrName = options.RequestClientIdAttrName;
             RequestDateTimeAttrName = options.RequestDateTimeAttrName;
             UseCookieAuth = options.UseCookieAuth;
-           
+            UseShortAuthToken = options.UseShortAuthToken;
         }
 
         public void PostConfigure(MkAppOptions options, Microsoft.Extensions.Configuration.IConfiguration configuration)

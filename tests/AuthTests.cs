@@ -57,7 +57,10 @@ public class AuthTests(HostFixture host)
             jwt.ClockSkew = 3;
             var (access, refresh) = await SignInAsync("dave");
             var (otherAccess, otherRefresh) = await SignInAsync("erin");
+            var (adminAccess, adminRefresh) = await SignInAsync("fred", "admin");
             await Task.Delay(TimeSpan.FromSeconds(7));
+            // The refreshed token keeps its roles.
+            Assert.Equal(HttpStatusCode.OK, (await CallMeAsync(adminAccess, adminRefresh, "api/account/admin")).StatusCode);
 
             var refreshed = await CallMeAsync(access, refresh);
             Assert.Equal(HttpStatusCode.OK, refreshed.StatusCode);
@@ -86,18 +89,21 @@ public class AuthTests(HostFixture host)
         Assert.True(await provider.Validate(context));
         context.Request.Headers.Authorization = "Bearer not-a-token";
         Assert.False(await provider.Validate(context));
+        // Signed in outside a request (a background job): only the token comes back.
+        context.Request.Headers.Authorization = "Bearer " + await provider.SignIn(new AppAuthUser { Account = "job" });
+        Assert.True(await provider.Validate(context));
     }
 
-    private async Task<(string access, string refresh)> SignInAsync(string account)
+    private async Task<(string access, string refresh)> SignInAsync(string account, params string[] roleNames)
     {
-        var response = await host.CreateClient().PostAsync("api/account/signin", Json(new { account }));
+        var response = await host.CreateClient().PostAsync("api/account/signin", Json(new { account, roleNames }));
         response.EnsureSuccessStatusCode();
         return (response.Headers.GetValues("access-token").First(), response.Headers.GetValues("x-access-token").First());
     }
 
-    private Task<HttpResponseMessage> CallMeAsync(string access, string refresh)
+    private Task<HttpResponseMessage> CallMeAsync(string access, string refresh, string path = "api/account/me")
     {
-        var request = new HttpRequestMessage(HttpMethod.Get, "api/account/me");
+        var request = new HttpRequestMessage(HttpMethod.Get, path);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", access);
         if (refresh != null) request.Headers.Add("X-Authorization", "Bearer " + refresh);
         return host.CreateClient().SendAsync(request);

@@ -102,6 +102,12 @@ public class DataviewQueryTests
         Assert.Equal(run + "leaf", tree.Children[0].Children.Single().Name);
         Assert.Empty(tree.Children[1].Children);
         Assert.Equal("node", tree.Kind);
+
+        // Children given from code as dictionaries without a sort: saved, each after the one before.
+        var parent = dv.SaveData<DvNode>(new Dictionary<string, object> { ["name"] = run + "parent", ["children"] = new List<Dictionary<string, object>>
+            { new() { ["name"] = run + "c1" }, new() { ["name"] = run + "c2" } } });
+        var children = dv.Queryable<DvNode>().AddWhere("Id", parent.ToString()).First<DvNode>()!.Children;
+        Assert.Equal([(run + "c1", 1), (run + "c2", 2)], children.Select(n => (n.Name, n.Sort)).OrderBy(n => n.Name));
     }
 
     [Fact]
@@ -150,10 +156,11 @@ public class DataviewQueryTests
             Where("qty", "=", "1"), "and", Where("qty", "!=", "2"), "or", Where("qty", "<>", "3"), "AND", Where("qty", ">", "4"), "and",
             Where("qty", "<", "5"), "and", Where("qty", ">=", "6"), "and", Where("qty", "<=", "7"), "and", Where("code", "like", "%o'k%"), "and",
             Where("code", "not  like", "b%"), "and", new JArray(Where("qty", "in", "(1,2)"), "or", Where("qty", "not in", "3")), "and",
-            Where("grp", "is", "null"), "and", Where("grp", "is not", "null"), "and", Where("DoubleQty", "is", "not null"));
+            Where("grp", "is", "null"), "and", Where("grp", "is not", "null"), "and", Where("DoubleQty", "is", "not null"), "and",
+            Where("grp", "is null", "x"), "and", Where("grp", "is not null", "null"));
         const string q = "`dv_t0`.`qty`", c = "`dv_t0`.`code`", g = "`dv_t0`.`grp`";
         Assert.Equal($"({q} = '1' and {q} != '2' or {q} <> '3' AND {q} > '4' and {q} < '5' and {q} >= '6' and {q} <= '7' and {c} like '%o''k%' and " +
-            $"{c} not like 'b%' and ({q} in ('1','2') or {q} not in ('3')) and {g} is null and {g} is not null and `dv_t0`.`qty` * 2 is not null)",
+            $"{c} not like 'b%' and ({q} in ('1','2') or {q} not in ('3')) and {g} is null and {g} is not null and `dv_t0`.`qty` * 2 is not null and {g} is null and {g} is not null)",
             mapper.ConditionToString(QueryConditionGroup.Parse(json.ToString())));
 
         // Unknown operators and fields are dropped together with the and/or they leave dangling; so are empty groups.

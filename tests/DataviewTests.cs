@@ -1,4 +1,6 @@
 using System.Net.Http.Json;
+using CALNELIA.AppCore.Dataview;
+using CALNELIA.AppCore.Tests.Dataviews;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -140,6 +142,14 @@ public class DataviewTests(HostFixture host)
         Assert.Equal(0, (int)(await GetAsync(client, id))["valid"]);
         Assert.Equal(200, (int)(await PostAsync(client, $"dv/Product/enable/{id}", new { }))["code"]);
         Assert.Equal(1, (int)(await GetAsync(client, id))["valid"]);
+
+        // A dataview whose key is named apart from its column.
+        var dv = host.Services.GetRequiredService<DataviewService>();
+        var itemId = dv.SaveData<DvItem>(new Dictionary<string, object> { ["code"] = run + "-key", ["qty"] = 5 });
+        Assert.True(dv.DisableData<DvItemByKey>(itemId.ToString()));
+        Assert.Equal(0, dv.Queryable<DvItem>().SetPrimaryKeyValue(itemId).First<DvItem>()!.Qty);
+        Assert.True(dv.EnableData<DvItemByKey>(itemId.ToString()));
+        Assert.Equal(1, dv.Queryable<DvItem>().SetPrimaryKeyValue(itemId).First<DvItem>()!.Qty);
     }
 
     [Fact]

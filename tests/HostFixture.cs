@@ -40,6 +40,7 @@ public sealed class HostFixture : WebApplicationFactory<Program>
         builder.ConfigureServices(services =>
         {
             services.AddMkDbOptions<SiteDbOptions>();
+            services.AddMkDbOptions<CountDbOptions>();
             services.AddEmailProvider<CallerEmailProvider>();
         });
     }

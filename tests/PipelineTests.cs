@@ -44,6 +44,10 @@ public class PipelineTests(HostFixture host)
             request.Headers.Add("Mk-Request-Sign", Sign(new() { ["account"] = "pipeline", ["id"] = "7", ["timestamp"] = ts, ["mk-request-client-id"] = "web" }));
             Assert.True((await client.SendAsync(request)).Headers.Contains("access-token"));
 
+            // A JSON array body has no fields to sign: the signed query passes, and the action answers its binding error.
+            var array = await client.PostAsync($"api/account/signin?timestamp={ts}&sign={Sign(new() { ["timestamp"] = ts })}", JsonContent.Create(new[] { 1 }));
+            Assert.Equal(HttpStatusCode.BadRequest, array.StatusCode);
+
             // Form fields of a multipart upload, sign as a field.
             var form = new MultipartFormDataContent
             {

@@ -61,6 +61,9 @@ public class StorageTests(HostFixture host)
         var page = new Uri(client.BaseAddress, "site/index.html");
         var proxied = await client.GetStringAsync(Api + "proxy?path=" + Uri.EscapeDataString(page.ToString()));
         Assert.Equal(await client.GetStringAsync(page), proxied);
+        // Only the hosts in ProxyAllowedHosts (the example lists 127.0.0.1): the same page by another name is refused.
+        var other = new UriBuilder(page) { Host = "localhost" }.Uri;
+        Assert.False((await client.GetAsync(Api + "proxy?path=" + Uri.EscapeDataString(other.ToString()))).IsSuccessStatusCode);
     }
 
     [Fact]
@@ -74,6 +77,8 @@ public class StorageTests(HostFixture host)
         // A path without a file name gets a random one.
         var unnamed = await client.GetAsync(Api + "download?path=" + Uri.EscapeDataString(new Uri(client.BaseAddress, "site/").ToString()));
         Assert.EndsWith(".unkwon", unnamed.Content.Headers.ContentDisposition.FileName);
+        var other = new UriBuilder(new Uri(client.BaseAddress, "site/index.html")) { Host = "localhost" }.Uri;
+        Assert.False((await client.GetAsync(Api + "download?path=" + Uri.EscapeDataString(other.ToString()))).IsSuccessStatusCode);
     }
 
     private static Task<HttpResponseMessage> UploadAsync(HttpClient client, string fileName, string isRandomFileName)

@@ -21,6 +21,16 @@ public class DbOptionRow
 [DbOption(EntityClassType = typeof(DbOptionRow), EntityKeyFieldName = "Key")]
 public class SiteDbOptions(DbOptionsConfig config) : DbOptions<string>(config);
 
+/// <summary>Columns named on the entity, the table (which the entity doesn't name) on the attribute; int values.</summary>
+public class DbOptionCount
+{
+    [SugarColumn(ColumnName = "opt_key")] public string Key { get; set; }
+    [SugarColumn(ColumnName = "opt_value")] public int Value { get; set; }
+}
+
+[DbOption(EntityClassType = typeof(DbOptionCount), DbTableName = "t_db_option", EntityKeyFieldName = "Key")]
+public class CountDbOptions(DbOptionsConfig config) : DbOptions<int>(config);
+
 public class CallerEmailProvider : IEmailProvider
 {
     public Task<EmailResult> Send(EmailFormData data) => Task.FromResult(new EmailResult());
@@ -107,6 +117,9 @@ public class SupportTests(HostFixture host)
         // Within the default expiry (3 s) the value comes from the cache, not the changed table.
         db.Ado.ExecuteCommand("UPDATE `t_db_option` SET `opt_value` = @value WHERE `opt_key` = @key", new { value = "second", key });
         Assert.Equal("first", options[key]);
+
+        db.Insertable(new DbOptionRow { Key = key + "-count", Value = "42" }).ExecuteCommand();
+        Assert.Equal(42, host.Services.GetRequiredService<Func<CountDbOptions>>()()[key + "-count"]);
     }
 
     [Fact]

@@ -113,6 +113,8 @@ public abstract class AbsAuthenticationServiceProvider : AppAuthorizeHandler, IA
     private async Task RemoveCacheToken(HttpContext? httpContext = null)
     {
         if (httpContext == null) httpContext = App.HttpContext;
+        // Outside a request there is no token to remove.
+        if (httpContext == null) return;
         await TokenCache.RemoveAsync(GetAccessCacheKey(GetTokenByRequest(httpContext!,ACCESS_TOKEN_KEY)));
     }
 
@@ -392,7 +394,8 @@ public abstract class AbsAuthenticationServiceProvider : AppAuthorizeHandler, IA
 
         // A non-empty authentication type makes the identity count as authenticated for the rest
         // of the request.
-        var claimIdentity = new ClaimsIdentity("AuthenticationTypes.Federation");
+        // Name and roles use the same claim types as the bearer handler, so role checks see them.
+        var claimIdentity = new ClaimsIdentity("AuthenticationTypes.Federation", "Account", "RoleNames");
         claimIdentity.AddClaims(claims);
 
         var claimsPrincipal = new ClaimsPrincipal(claimIdentity);
@@ -555,6 +558,10 @@ public abstract class AbsAuthenticationServiceProvider : AppAuthorizeHandler, IA
     {
         // Defaults to true so endpoints without role requirements pass this step.
         var isInclusionRole = true;
+        // Refresh runs first, so an expired token swapped for a new one carries its roles into
+        // the check below.
+        var isAuthenticated = await AutoRefreshToken(context);
+        var user = context.GetCurrentHttpContext()?.User ?? context.User;
 
         var authorizeAttributeList =
             context.GetCurrentHttpContext().GetEndpoint()?.Metadata
@@ -569,11 +576,10 @@ public abstract class AbsAuthenticationServiceProvider : AppAuthorizeHandler, IA
                 authorizeAttributeList.Where(item => !string.IsNullOrEmpty(item.Roles)).Select(item => item.Roles));
             if (!string.IsNullOrEmpty(roleNameString))
                 isInclusionRole =
-                    roleNameString.Split(",").Where(context.User.IsInRole).Any();
+                    roleNameString.Split(",").Where(user.IsInRole).Any();
         }
 
-        // The role check runs first; on failure the && skips refresh entirely.
-        if (isInclusionRole && await AutoRefreshToken(context))
+        if (isInclusionRole && isAuthenticated)
         {
             // Success is handed to the base handler; PipelineAsync below returns true for every
             // request.

@@ -1,3 +1,4 @@
+using Furion.FriendlyException;
 using Furion.Logging;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -116,8 +117,9 @@ namespace CALNELIA.AppCore.Controllers
         [HttpGet("proxy")]
         public async Task<Stream> imageProxy([FromQuery] string path)
         {
-            // 使用 HttpClient 获取远程图片
-            var httpClient = new HttpClient();
+            if (!StorageProvider.IsAllowedRemotePath(path)) throw Oops.Bah("访问地址不合法！");
+            // 使用 HttpClient 获取远程图片（不跟随重定向，只访问允许的主机）
+            var httpClient = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
             return await httpClient.GetStreamAsync(path);
         }
 
@@ -126,8 +128,9 @@ namespace CALNELIA.AppCore.Controllers
         [NonUnify]
         public async Task<IActionResult> download([FromQuery] string path)
         {
-            // 创建 HttpClient 实例
-            HttpClient httpClient = new HttpClient();
+            if (!StorageProvider.IsAllowedRemotePath(path)) throw Oops.Bah("访问地址不合法！");
+            // 创建 HttpClient 实例（不跟随重定向，只访问允许的主机）
+            HttpClient httpClient = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
 
             // 获取文件内容
             byte[] fileBytes = await httpClient.GetByteArrayAsync(path);

@@ -110,7 +110,7 @@ public abstract class DbOptions<T>
             var keyColumn = DataOptions?.EntityClassType.GetProperty(DataOptions.EntityKeyFieldName)?.GetCustomAttribute<SugarColumn>();
             var ValueColumn = DataOptions?.EntityClassType.GetProperty(DataOptions.EntityValueFieldName)?.GetCustomAttribute<SugarColumn>();
 
-            DataOptions!.DbTableName = table?.TableName;
+            DataOptions!.DbTableName = table?.TableName ?? DataOptions.DbTableName;
             DataOptions.DbKeyFieldName = keyColumn?.ColumnName ?? DataOptions.EntityKeyFieldName.ToLowerFirst();
             DataOptions.DbValueFieldName = ValueColumn?.ColumnName ?? DataOptions.EntityValueFieldName.ToLowerFirst();
         }
@@ -141,7 +141,7 @@ public abstract class DbOptions<T>
                 }
             }
 
-            if (data != null) return (T)data;
+            if (data != null) return (T)Convert.ChangeType(data, typeof(T));
             return default!;
         }
     }

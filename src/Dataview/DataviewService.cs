@@ -541,6 +541,9 @@ public class DataviewService
                         {
                             value = long.Parse(maxValue) + 1;
                         }
+
+                        // 同批数据记下已取的排序值，后面的数据在其之后
+                        if (sameBatchData is not null) saveTarget[colAliasLower] = value;
                     }
                     else if (col.HasMarkCreator())
                     {
@@ -629,9 +632,9 @@ public class DataviewService
                 {
                     linkedDataList = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(subValue.ToString()!);
                 }
-                else if(subValue is not List<Dictionary<string,object>>)
+                else
                 {
-                    linkedDataList = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(JsonConvert.SerializeObject(subValue));
+                    linkedDataList = subValue as List<Dictionary<string, object>> ?? JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(JsonConvert.SerializeObject(subValue));
                 }
 
             }
@@ -742,7 +745,7 @@ public class DataviewService
         {
             var saveData = new Dictionary<string, object>()
             {
-                {dvMapper.PrimaryKeyColumnName ?? "", recId},
+                {dvMapper.PrimaryKeyFieldName ?? "", recId},
                 {disableCol.FieldName ?? "", "0"},
             };
             
@@ -774,7 +777,7 @@ public class DataviewService
         {
             var saveData = new Dictionary<string, object>()
             {
-                {dvMapper.PrimaryKeyColumnName ?? "", recId},
+                {dvMapper.PrimaryKeyFieldName ?? "", recId},
                 {disableCol.FieldName ?? "", "1"},
             };
             
@@ -945,7 +948,7 @@ public class DataviewService
     public bool DeleteByMainTableRecId<TDv>(List<string> ids, string? operatorUserId = null) where TDv : class, new()
     {
         var idsFilter = ids.Where(item => !string.IsNullOrEmpty(item)).ToList();
-        if (!(ids.Count > 0))
+        if (!(idsFilter.Count > 0))
         {
             throw new DVDeleteNoDataException();
         }

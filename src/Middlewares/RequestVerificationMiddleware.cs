@@ -113,11 +113,18 @@ public class RequestVerificationMiddleware
                     var bodyData = stream.ReadToEndAsync().GetAwaiter().GetResult();
                     context.Request.Body.Position = 0;
 
-                    //json 解析
-                    var bodyJsonData = JsonConvert.DeserializeObject<Dictionary<string, object>>(bodyData, new JsonSerializerSettings
+                    //json 解析：只有 JSON 对象的字段参与签名，数组或无效的 JSON 不带参数
+                    Dictionary<string, object>? bodyJsonData = null;
+                    try
                     {
-                        DateParseHandling = DateParseHandling.None
-                    });
+                        bodyJsonData = JsonConvert.DeserializeObject<Dictionary<string, object>>(bodyData, new JsonSerializerSettings
+                        {
+                            DateParseHandling = DateParseHandling.None
+                        });
+                    }
+                    catch (JsonException)
+                    {
+                    }
                     if (bodyJsonData != null && bodyJsonData.Count > 0)
                     {
                         foreach (var field in bodyJsonData)

@@ -59,7 +59,16 @@ public class DvNode
     [SugarColumn(ColumnName = "parent_id", IsNullable = true)] [DVColumn("parent_id")] public long? ParentId { get; set; }
     [SugarColumn(ColumnName = "name", Length = 80)] [DVColumn("name")] public string Name { get; set; }
     [SugarColumn(ColumnName = "kind", Length = 20)] [DVColumn("kind")] [InsertDefaultValue("node")] public string Kind { get; set; }
+    [SugarColumn(ColumnName = "sort")] [DVColumn("sort")] [MarkSort] public int Sort { get; set; }
     [SugarColumn(IsIgnore = true)] [SubDataview(ForeignDvFieldName = "ParentId")] public List<DvNode> Children { get; set; }
+}
+
+/// <summary>The items by a key named apart from its column; qty is the disable column.</summary>
+[Dataview("t_dv_item")]
+public class DvItemByKey
+{
+    [DVColumn("id")] [MarkPrimaryKey] public long ItemKey { get; set; }
+    [DVColumn("qty")] [MarKDisable] public int Qty { get; set; }
 }
 
 /// <summary>Every call refused.</summary>

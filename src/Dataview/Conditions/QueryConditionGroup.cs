@@ -135,12 +135,14 @@ public class QueryConditionGroup : JArray
                         Log.Warning("{0} : 该条件运算符不受支持!", operatorChar);
                         return null;
                     }
-                    if (operatorChar.ToLower() == "is" || Regex.Replace(operatorChar.ToLower(), "\\s+", "") is "isnot" or "isnull")
+                    if (operatorChar.ToLower() == "is" || Regex.Replace(operatorChar.ToLower(), "\\s+", "") is "isnot" or "isnull" or "isnotnull")
                     {
                         if (queryValue.ToLower() is "null" or "not null")
                         {
                             wrapQueryValue = queryValue;
                         }
+                        // is null / is not null 已含 null，不再接值
+                        if (operatorChar.ToLower().EndsWith("null")) wrapQueryValue = "";
                     }
                     else if (operatorChar.ToLower() == "in" || Regex.Replace(operatorChar.ToLower(), "\\s+", "") == "notin")
                     {
@@ -153,7 +155,7 @@ public class QueryConditionGroup : JArray
                     var expr = processAction(fieldName);
                     if (expr != null)
                     {
-                        return $"{expr} {operatorChar} {wrapQueryValue}";
+                        return $"{expr} {operatorChar} {wrapQueryValue}".TrimEnd();
                     }
                     else
                     {

@@ -36,6 +36,15 @@ public abstract class AbsStorageProvider : IStorageProvider
     }
 
     /// <summary>
+    /// 代理与下载的远程地址是否允许：http(s) 地址，主机在 ProxyAllowedHosts 中
+    /// </summary>
+    public bool IsAllowedRemotePath(string path)
+    {
+        return Uri.TryCreate(path, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
+            && Options.ProxyAllowedHosts.Split(',', StringSplitOptions.TrimEntries).Contains(uri.Host, StringComparer.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
     /// 保存文件
     /// </summary>
     /// <param name="stream">文件内容</param>

@@ -22,4 +22,9 @@ public class StorageOptions
     /// 允许上传的文件扩展名，逗号分隔
     /// </summary>
     public string AllowedExtensions { get; set; } = "jpg,jpeg,png,gif,bmp,webp,pdf,txt,doc,docx,xls,xlsx,ppt,pptx,zip,rar,7z,mp3,mp4";
+
+    /// <summary>
+    /// 代理与下载接口允许访问的主机名，逗号分隔；为空时不允许访问任何地址
+    /// </summary>
+    public string ProxyAllowedHosts { get; set; } = "";
 }
