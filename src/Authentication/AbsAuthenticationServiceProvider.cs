@@ -561,7 +561,6 @@ public abstract class AbsAuthenticationServiceProvider : AppAuthorizeHandler, IA
         // Refresh runs first, so an expired token swapped for a new one carries its roles into
         // the check below.
         var isAuthenticated = await AutoRefreshToken(context);
-        var user = context.GetCurrentHttpContext()?.User ?? context.User;
 
         var authorizeAttributeList =
             context.GetCurrentHttpContext().GetEndpoint()?.Metadata
@@ -576,7 +575,7 @@ public abstract class AbsAuthenticationServiceProvider : AppAuthorizeHandler, IA
                 authorizeAttributeList.Where(item => !string.IsNullOrEmpty(item.Roles)).Select(item => item.Roles));
             if (!string.IsNullOrEmpty(roleNameString))
                 isInclusionRole =
-                    roleNameString.Split(",").Where(user.IsInRole).Any();
+                    roleNameString.Split(",").Where(context.GetCurrentHttpContext().User.IsInRole).Any();
         }
 
         if (isInclusionRole && isAuthenticated)
