@@ -23,6 +23,9 @@ namespace CALNELIA.AppCore.Controllers
         //文件存储服务
         AbsStorageProvider StorageProvider;
 
+        //代理与下载共用的 HttpClient（不跟随重定向），连接得以复用
+        private static readonly HttpClient RemoteHttpClient = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+
         public OpenResourceManController(AbsStorageProvider storageProvider)
         {
             StorageProvider = storageProvider;
@@ -64,7 +67,7 @@ namespace CALNELIA.AppCore.Controllers
             {
                 fileExdName = "unkwon";
             }
-            if (!new string[] { "jpg", "png", "png", "bmp" }.Contains(fileExdName))
+            if (!new string[] { "jpg", "png", "gif", "bmp" }.Contains(fileExdName))
             {
                 return ApiResult<dynamic>.Failure("上传图片不合法！");
             }
@@ -119,8 +122,7 @@ namespace CALNELIA.AppCore.Controllers
         {
             if (!StorageProvider.IsAllowedRemotePath(path)) throw Oops.Bah("访问地址不合法！");
             // 使用 HttpClient 获取远程图片（不跟随重定向，只访问允许的主机）
-            var httpClient = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-            return await httpClient.GetStreamAsync(path);
+            return await RemoteHttpClient.GetStreamAsync(path);
         }
 
 
@@ -129,11 +131,8 @@ namespace CALNELIA.AppCore.Controllers
         public async Task<IActionResult> download([FromQuery] string path)
         {
             if (!StorageProvider.IsAllowedRemotePath(path)) throw Oops.Bah("访问地址不合法！");
-            // 创建 HttpClient 实例（不跟随重定向，只访问允许的主机）
-            HttpClient httpClient = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-
-            // 获取文件内容
-            byte[] fileBytes = await httpClient.GetByteArrayAsync(path);
+            // 获取文件内容（不跟随重定向，只访问允许的主机）
+            byte[] fileBytes = await RemoteHttpClient.GetByteArrayAsync(path);
 
             // 设置文件名
             string fileName = Path.GetFileName(path);

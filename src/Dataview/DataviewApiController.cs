@@ -256,9 +256,9 @@ namespace CALNELIA.AppCore.Dataview
             }
 
             var dvMapper = DataviewMapper.Build<TDv>();
-            dv.Select(dvMapper.ExportListColumns.Where(item => item.QueryListVisibility).Select(item => item.SelectExpr).ToList());
+            dv.Select(dvMapper.ExportListColumns.Select(item => item.SelectExpr).ToList());
 
-            var excelPackage = new ExcelPackage();
+            using var excelPackage = new ExcelPackage();
             var worksheet = excelPackage.Workbook.Worksheets.Add(dvMapper.Desc);
 
             int pageNum = 1;

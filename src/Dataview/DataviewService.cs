@@ -714,7 +714,7 @@ public class DataviewService
                         linkedData[col.SubDvMapper.PrimaryKeyColumnName] = "";
                     }
 
-                    noTransactionSaveMethod?.Invoke(this, new object?[] { linkedData, operatorUserId, linkedDataList });
+                    noTransactionSaveMethod?.Invoke(this, BindingFlags.DoNotWrapExceptions, null, new object?[] { linkedData, operatorUserId, linkedDataList }, null);
                 }
             }
         }

@@ -131,11 +131,11 @@ public class RequestVerificationMiddleware
                         {
                             if (field.Value != null && (field.Value.GetType().Equals(typeof(JArray)) || field.Value.GetType().Equals(typeof(JObject))))
                             {
-                                paramList.Add(field.Key, JsonConvert.SerializeObject(field.Value));
+                                paramList[field.Key] = JsonConvert.SerializeObject(field.Value);
                             }
                             else
                             {
-                                paramList.Add(field.Key, field.Value?.ToString() ?? "");
+                                paramList[field.Key] = field.Value?.ToString() ?? "";
                             }
                         }
                     }
@@ -145,7 +145,7 @@ public class RequestVerificationMiddleware
                     //form 参数
                     foreach (var formField in context.Request.Form)
                     {
-                        paramList.Add(formField.Key, formField.Value.ToString());
+                        paramList[formField.Key] = formField.Value.ToString();
                     }
                 }
             }
@@ -154,7 +154,7 @@ public class RequestVerificationMiddleware
             string? mkClientId = context.Request.Headers[AppOptions.RequestClientIdAttrName];
             if (!string.IsNullOrEmpty(mkClientId))
             {
-                paramList.Add(AppOptions.RequestClientIdAttrName.ToLower(), mkClientId);
+                paramList[AppOptions.RequestClientIdAttrName.ToLower()] = mkClientId;
             }
 
             //签名参数
