@@ -18,52 +18,51 @@ public class DefaultRedeemCodeProvider : IRedeemCodeProvider
         else
         {
             List<string> list = new List<string>();
-            int num = codeLen * 5 / 8;
-            int num2 = num - 6;
+            int byteCount = codeLen * 5 / 8;
+            int randomByteCount = byteCount - 6;
             for (int i = 0; i < codeCount; i++)
             {
-                int num3 = codeIndex + i;
-                byte[] array = new byte[num2];
-                for (int j = 0; j < num2; j++)
+                int codeNumber = codeIndex + i;
+                byte[] randomBytes = new byte[randomByteCount];
+                for (int j = 0; j < randomByteCount; j++)
                 {
-                    double num4 = (double)RandomNumberGenerator.GetInt32(1, 255) / 255.0;
-                    array[j] = (byte)(num4 * 255.0);
+                    double randomRatio = RandomNumberGenerator.GetInt32(1, 255) / 255.0;
+                    randomBytes[j] = (byte)(randomRatio * 255.0);
                 }
 
-                ByteHapper byteHapper = ByteHapper.CreateBytes(num);
-                byteHapper.AppendNumber(groupId).AppendNumber(num3).AppendBytes(array);
-                byte value = (byte)(byteHapper.GetSum() % 255);
-                byteHapper.AppendNumber(value);
-                for (int k = 0; k < 5; k++)
+                ByteHapper byteHapper = ByteHapper.CreateBytes(byteCount);
+                byteHapper.AppendNumber(groupId).AppendNumber(codeNumber).AppendBytes(randomBytes);
+                byte checksum = (byte)(byteHapper.GetSum() % 255);
+                byteHapper.AppendNumber(checksum);
+                for (int j = 0; j < CONVERT_BYTE_COUNT; j++)
                 {
-                    byteHapper.bytes[k] = (byte)(byteHapper.bytes[k] ^ byteHapper.bytes[5 + k % num2]);
+                    byteHapper.bytes[j] = (byte)(byteHapper.bytes[j] ^ byteHapper.bytes[CONVERT_BYTE_COUNT + j % randomByteCount]);
                 }
 
-                byte[] bytes = Encoding.ASCII.GetBytes(password);
-                for (int l = 0; l < byteHapper.bytes.Length; l++)
+                byte[] passwordBytes = Encoding.ASCII.GetBytes(password);
+                for (int j = 0; j < byteHapper.bytes.Length; j++)
                 {
-                    byteHapper.bytes[l] = (byte)(byteHapper.bytes[l] ^ bytes[l % bytes.Length]);
+                    byteHapper.bytes[j] = (byte)(byteHapper.bytes[j] ^ passwordBytes[j % passwordBytes.Length]);
                 }
 
-                byte[] array2 = new byte[codeLen];
-                for (int m = 0; m < byteHapper.bytes.Length; m++)
+                byte[] charIndexes = new byte[codeLen];
+                for (int j = 0; j < byteHapper.bytes.Length; j++)
                 {
-                    for (int n = 0; n < 8; n++)
+                    for (int k = 0; k < 8; k++)
                     {
-                        int num5 = m * 8 + n;
-                        int num6 = num5 / 5;
-                        int num7 = num5 % 5;
-                        byte b = (byte)Math.Pow(2.0, n);
-                        byte b2 = (byte)(((byteHapper.bytes[m] & b) == b) ? 1u : 0u);
-                        array2[num6] = (byte)(array2[num6] | (b2 << num7));
+                        int bitIndex = j * 8 + k;
+                        int charIndex = bitIndex / 5;
+                        int charBit = bitIndex % 5;
+                        byte mask = (byte)Math.Pow(2.0, k);
+                        byte bit = (byte)(((byteHapper.bytes[j] & mask) == mask) ? 1u : 0u);
+                        charIndexes[charIndex] = (byte)(charIndexes[charIndex] | (bit << charBit));
                     }
                 }
 
                 StringBuilder stringBuilder = new StringBuilder();
-                byte[] array3 = array2;
-                foreach (byte b3 in array3)
+                foreach (byte charIndex in charIndexes)
                 {
-                    stringBuilder.Append("abcdefghijklmnopqrstuvwxyz23456789".Substring(b3, 1));
+                    stringBuilder.Append(STRING_TABLE.Substring(charIndex, 1));
                 }
 
                 list.Add(stringBuilder.ToString());
@@ -81,45 +80,45 @@ public class DefaultRedeemCodeProvider : IRedeemCodeProvider
         }
 
         int length = code.Length;
-        byte[] array = new byte[length];
-        for (int i = 0; i < array.Length; i++)
+        byte[] charIndexes = new byte[length];
+        for (int i = 0; i < charIndexes.Length; i++)
         {
-            array[i] = (byte)"abcdefghijklmnopqrstuvwxyz23456789".IndexOf(code[i]);
+            charIndexes[i] = (byte)STRING_TABLE.IndexOf(code[i]);
         }
 
-        int num = length * 5 / 8;
-        int num2 = num - 6;
-        byte[] array2 = new byte[num];
-        for (int j = 0; j < array2.Length; j++)
+        int byteCount = length * 5 / 8;
+        int randomByteCount = byteCount - 6;
+        byte[] codeBytes = new byte[byteCount];
+        for (int i = 0; i < codeBytes.Length; i++)
         {
-            for (int k = 0; k < 8; k++)
+            for (int j = 0; j < 8; j++)
             {
-                int num3 = j * 8 + k;
-                int num4 = num3 / 5;
-                int num5 = num3 % 5;
-                byte b = (byte)Math.Pow(2.0, num5);
-                byte b2 = (byte)(((array[num4] & b) == b) ? 1u : 0u);
-                array2[j] = (byte)(array2[j] | (b2 << k));
+                int bitIndex = i * 8 + j;
+                int charIndex = bitIndex / 5;
+                int charBit = bitIndex % 5;
+                byte mask = (byte)Math.Pow(2.0, charBit);
+                byte bit = (byte)(((charIndexes[charIndex] & mask) == mask) ? 1u : 0u);
+                codeBytes[i] = (byte)(codeBytes[i] | (bit << j));
             }
         }
 
-        byte[] bytes = password.GetBytes();
-        for (int l = 0; l < array2.Length; l++)
+        byte[] passwordBytes = password.GetBytes();
+        for (int i = 0; i < codeBytes.Length; i++)
         {
-            array2[l] = (byte)(array2[l] ^ bytes[l % bytes.Length]);
+            codeBytes[i] = (byte)(codeBytes[i] ^ passwordBytes[i % passwordBytes.Length]);
         }
 
-        for (int m = 0; m < 5; m++)
+        for (int i = 0; i < CONVERT_BYTE_COUNT; i++)
         {
-            array2[m] = (byte)(array2[m] ^ array2[5 + m % num2]);
+            codeBytes[i] = (byte)(codeBytes[i] ^ codeBytes[CONVERT_BYTE_COUNT + i % randomByteCount]);
         }
 
-        int num6 = 0;
-        for (int n = 0; n < array2.Length - 1; n++)
+        int sum = 0;
+        for (int i = 0; i < codeBytes.Length - 1; i++)
         {
-            num6 += array2[n];
+            sum += codeBytes[i];
         }
 
-        return (byte)(num6 % 255) == array2[array2.Length - 1];
+        return (byte)(sum % 255) == codeBytes[codeBytes.Length - 1];
     }
 }
