@@ -69,11 +69,11 @@ public static class StaticSubSiteServiceCollectionExtensions
 
     public static IApplicationBuilder UseStaticSubSite(this IApplicationBuilder app)
     {
-        var settless = App.GetConfig<List<StaticSubSiteSettings>>("StaticSubSiteSettings",false) ?? new List<StaticSubSiteSettings>();
+        var settingsList = App.GetConfig<List<StaticSubSiteSettings>>("StaticSubSiteSettings",false) ?? new List<StaticSubSiteSettings>();
 
-        foreach (var sett in settless)
+        foreach (var settings in settingsList)
         {
-           UseStaticSubSite(app, sett);
+           UseStaticSubSite(app, settings);
         }
 
         return app;

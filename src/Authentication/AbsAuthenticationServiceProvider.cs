@@ -147,9 +147,9 @@ public abstract class AbsAuthenticationServiceProvider : AppAuthorizeHandler, IA
     /// <summary>
     /// Returns null when the cookie is absent.
     /// </summary>
-    private string? GetAuthTokenByCookie(HttpContext httpContext ,string sence)
+    private string? GetAuthTokenByCookie(HttpContext httpContext ,string scene)
     {
-        httpContext.Request.Cookies.TryGetValue($"MKC-{AppOptions.AppKey}-{sence}", out var access);
+        httpContext.Request.Cookies.TryGetValue($"MKC-{AppOptions.AppKey}-{scene}", out var access);
         return access;
     }
 
@@ -454,11 +454,11 @@ public abstract class AbsAuthenticationServiceProvider : AppAuthorizeHandler, IA
         // GetAuthUser deserializes it.
         userData.Add("-Entity-", JsonConvert.SerializeObject(userData));
 
-        var rwaAccessToken = JWTEncryption.Encrypt(userData, ExpiredTime);
-        var accessToken = await CreateCacheToken(rwaAccessToken);
+        var rawAccessToken = JWTEncryption.Encrypt(userData, ExpiredTime);
+        var accessToken = await CreateCacheToken(rawAccessToken);
         // The refresh token is derived from the raw token, because ExchangeToken compares its
         // segments against the raw expired token.
-        var xAccessToken = JWTEncryption.GenerateRefreshToken(rwaAccessToken, RefreshTokenExpiredTime);
+        var xAccessToken = JWTEncryption.GenerateRefreshToken(rawAccessToken, RefreshTokenExpiredTime);
         // Outside a request, only the token is returned and no headers or cookies are written.
         if (App.HttpContext != null)
         {
@@ -513,9 +513,9 @@ public abstract class AbsAuthenticationServiceProvider : AppAuthorizeHandler, IA
                 {
                     return JsonConvert.DeserializeObject<TUser>(entAuth);
                 }
-                catch (Exception _e)
+                catch (Exception e)
                 {
-                    Console.WriteLine(_e.Message);
+                    Console.WriteLine(e.Message);
                 }
             }
         }

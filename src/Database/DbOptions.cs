@@ -108,11 +108,11 @@ public abstract class DbOptions<T>
         {
             var table = DataOptions?.EntityClassType.GetCustomAttribute<SugarTable>();
             var keyColumn = DataOptions?.EntityClassType.GetProperty(DataOptions.EntityKeyFieldName)?.GetCustomAttribute<SugarColumn>();
-            var ValueColumn = DataOptions?.EntityClassType.GetProperty(DataOptions.EntityValueFieldName)?.GetCustomAttribute<SugarColumn>();
+            var valueColumn = DataOptions?.EntityClassType.GetProperty(DataOptions.EntityValueFieldName)?.GetCustomAttribute<SugarColumn>();
 
             DataOptions!.DbTableName = table?.TableName ?? DataOptions.DbTableName;
             DataOptions.DbKeyFieldName = keyColumn?.ColumnName ?? DataOptions.EntityKeyFieldName.ToLowerFirst();
-            DataOptions.DbValueFieldName = ValueColumn?.ColumnName ?? DataOptions.EntityValueFieldName.ToLowerFirst();
+            DataOptions.DbValueFieldName = valueColumn?.ColumnName ?? DataOptions.EntityValueFieldName.ToLowerFirst();
         }
     }
 

@@ -408,8 +408,8 @@ public class DataviewService
                 }
             });
 
-            var raw = SugarClient.Ado.ExecuteCommand(logicDelSql + " WHERE " + delCondition, logicDelParameters.ToArray());
-            if (!(raw > 0))
+            var affectedRows = SugarClient.Ado.ExecuteCommand(logicDelSql + " WHERE " + delCondition, logicDelParameters.ToArray());
+            if (!(affectedRows > 0))
             {
                 throw new DVDeleteNoDataException();
             }
@@ -587,9 +587,9 @@ public class DataviewService
             }
         }
 
-        var currentActionFilters = Furion.App.GetServices<IDvSaveFilter<TDv>>();
+        var saveFilters = Furion.App.GetServices<IDvSaveFilter<TDv>>();
 
-        Task.WaitAll(currentActionFilters.Select(filter => filter.SaveHandler(hasInsertOperation, saveData, SugarClient)).ToArray());
+        Task.WaitAll(saveFilters.Select(filter => filter.SaveHandler(hasInsertOperation, saveData, SugarClient)).ToArray());
 
         if (hasInsertOperation)
         {
@@ -719,11 +719,11 @@ public class DataviewService
             }
         }
 
-        var noTransactionInfoFilters = Furion.App.GetServices<IDvAfterSaveFilter<TDv>>();
+        var afterSaveFilters = Furion.App.GetServices<IDvAfterSaveFilter<TDv>>();
 
         // 保存的数据以列名为键，转回视图的属性名后再转为视图
         var savedData = saveData.ToDictionary(item => dvMapper.FromColumns.FirstOrDefault(col => col.FieldName == item.Key)?.Alias ?? item.Key, item => item.Value);
-        Task.WaitAll(noTransactionInfoFilters.Select(filter => filter.AfterSaveHandler(hasInsertOperation, savedData.Adapt<TDv>(), SugarClient)).ToArray());
+        Task.WaitAll(afterSaveFilters.Select(filter => filter.AfterSaveHandler(hasInsertOperation, savedData.Adapt<TDv>(), SugarClient)).ToArray());
 
         return long.Parse(primaryKeyValue!);
     }
