@@ -92,7 +92,7 @@ public class ApiResultProvider : IUnifyResultProvider
     /// <returns></returns>
     public IActionResult OnSucceeded(ActionExecutedContext context, object data)
     {
-        return new JsonResult(ApiResult<object>.CreateApiResult(200,data), context.GetSerializerSettings());
+        return new JsonResult(ApiResult<object>.CreateApiResult(StatusCodes.Status200OK,data), context.GetSerializerSettings());
     }
 
     /// <summary>
@@ -104,7 +104,7 @@ public class ApiResultProvider : IUnifyResultProvider
     public IActionResult OnValidateFailed(ActionExecutingContext context, ValidationMetadata metadata)
     {
         object? data = metadata.ValidationResult;
-        if (data != null == true)
+        if (data != null)
         {
             try
             {

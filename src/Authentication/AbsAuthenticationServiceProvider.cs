@@ -42,7 +42,7 @@ public abstract class AbsAuthenticationServiceProvider : AppAuthorizeHandler, IA
     /// Prefix for all cache keys; GetCacheKey appends the uppercased scene and the token, e.g.
     /// scene "access-token" and token "abc" give "CALNELIA:APP:AUTH:ACCESS-TOKEN:abc".
     /// </summary>
-    private static string TOKEN_CACHE_KEY = $"CALNELIA:APP:AUTH:";
+    private static string TOKEN_CACHE_KEY = "CALNELIA:APP:AUTH:";
     /// <summary>
     /// Matched case-insensitively when reading headers, and prepended to cookie values so cookie
     /// tokens pass the same prefix check.
@@ -545,8 +545,7 @@ public abstract class AbsAuthenticationServiceProvider : AppAuthorizeHandler, IA
         if (string.IsNullOrEmpty(accessToken)) return false;
         // Validates the raw JWT; with short tokens, GetToken has already resolved it through the
         // cache.
-        var result = JWTEncryption.Validate(accessToken).Item1;
-        return result;
+        return JWTEncryption.Validate(accessToken).Item1;
     }
 
     /// <summary>

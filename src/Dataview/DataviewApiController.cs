@@ -266,7 +266,7 @@ namespace CALNELIA.AppCore.Dataview
             var tableRowIndex = 1;
             int colIndex = 1;
 
-            dvMapper.ExportListColumns.ForEach(col => worksheet.Cells[tableRowIndex, colIndex++].Value = Convert.ToString(Convert.ToString(col.Title)));
+            dvMapper.ExportListColumns.ForEach(col => worksheet.Cells[tableRowIndex, colIndex++].Value = col.Title);
 
             while (true)
             {
@@ -278,7 +278,7 @@ namespace CALNELIA.AppCore.Dataview
                     {
                         var index = 1;
                         tableRowIndex++;
-                        dvMapper.ExportListColumns.ForEach(col => worksheet.Cells[tableRowIndex, index++].Value = Convert.ToString(Convert.ToString(col.GetValue(item)?.ToString())));
+                        dvMapper.ExportListColumns.ForEach(col => worksheet.Cells[tableRowIndex, index++].Value = col.GetValue(item)?.ToString());
                     });
 
                     pageNum++;
@@ -289,12 +289,10 @@ namespace CALNELIA.AppCore.Dataview
                 }
             }
 
-            var fileContent = new FileContentResult(excelPackage.GetAsByteArray(), "application/xlsx")
+            return new FileContentResult(excelPackage.GetAsByteArray(), "application/xlsx")
             {
                 FileDownloadName = DateTime.Now.ToString("yyyyMMddHHmmss") + ".xlsx"
             };
-
-            return fileContent;
         }
     }
 

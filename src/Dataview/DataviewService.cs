@@ -216,7 +216,7 @@ public class DataviewService
     public string? GetPrimaryKeyValue<TDv>(TDv data)
     {
         var dvMapper = DataviewMapper.Build<TDv>();
-        var value = GetMapValue((object)data!, dvMapper.PrimaryKeyColumnName)?.ToString(); 
+        var value = GetMapValue(data!, dvMapper.PrimaryKeyColumnName)?.ToString(); 
         return value == 0.ToString() ? null : value;
     }
 
@@ -668,7 +668,7 @@ public class DataviewService
                 {
                     if (id is not null && linkedDataList.Find(linkedData => GetMapValue(linkedData, col.SubDvMapper.PrimaryKeyColumnName)?.ToString() == id) is null)
                     {
-                        deleteIds.Add(id.ToString());
+                        deleteIds.Add(id);
                     }
                 });
 
@@ -922,8 +922,6 @@ public class DataviewService
         SugarClient.Ado.BeginTran();
         try
         {
-            var dvMapper = DataviewMapper.Build<TDv>();
-
             NoTransactionBatchDeleteByCondition<TDv>(condition, operatorUserId);
 
             SugarClient.Ado.CommitTran();

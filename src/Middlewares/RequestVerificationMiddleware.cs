@@ -99,11 +99,8 @@ public class RequestVerificationMiddleware
             }
 
             //应用Json BODY 请求与FORM 请求处理获取body参数
-            if (requestMethod.ToString().ToLower() != "get")
+            if (requestMethod.ToLower() != "get")
             {
-                //请求内容类型
-                string? contentType = context.Request.ContentType?.ToString().ToLower();
-
                 // 判断 Json 提交方式:先判断再处理, 不然body 会丢失(post,delete)
                 if (context.Request.HasJsonContentType())
                 {
@@ -252,7 +249,7 @@ public class RequestVerificationMiddleware
             //写入验签失败结果
             await context.Response.WriteAsJsonAsync(new ApiResult<object>()
             {
-                Code = 403,
+                Code = StatusCodes.Status403Forbidden,
                 Msg = "拒绝访问"
             }, App.GetOptions<JsonOptions>()?.JsonSerializerOptions);
         }

@@ -464,7 +464,6 @@ namespace CALNELIA.AppCore.Dataview.Tools
         {
             var final = CreateSugarQueryableSQL<T>();
             string sql = final.sql;
-            string totalSql = final.total;
 
             List<T> list = DbClient.SqlQueryable<T>(sql).ToList();
 
@@ -476,7 +475,6 @@ namespace CALNELIA.AppCore.Dataview.Tools
             Paging(1, 1);
             var final = CreateSugarQueryableSQL<T>();
             string sql = final.sql;
-            string totalSql = final.total;
 
             List<T> list = DbClient.SqlQueryable<T>(sql).ToList();
             T? first = list.FirstOrDefault();
