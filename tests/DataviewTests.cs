@@ -145,6 +145,7 @@ public class DataviewTests(HostFixture host)
 
         // A dataview whose key is named apart from its column.
         var dv = host.Services.GetRequiredService<DataviewService>();
+        host.Services.GetRequiredService<SqlSugar.ISqlSugarClient>().CodeFirst.InitTables<DvItem>();
         var itemId = dv.SaveData<DvItem>(new Dictionary<string, object> { ["code"] = run + "-key", ["qty"] = 5 });
         Assert.True(dv.DisableData<DvItemByKey>(itemId.ToString()));
         Assert.Equal(0, dv.Queryable<DvItem>().SetPrimaryKeyValue(itemId).First<DvItem>()!.Qty);
